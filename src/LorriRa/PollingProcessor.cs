@@ -92,9 +92,7 @@ namespace LorriRa
             HttpResponseMessage response = null;
             try
             {
-                // Posts to a fixed address rather than pollingSettings.ServerURL, so a ServerURL
-                // set in the registry does not affect this check.
-                response = await httpClient.PostAsync("https://app.polling.example/polling/validate", content);
+                response = await httpClient.PostAsync($"{pollingSettings.ServerURL}/polling/validate", content);
             }
             catch(Exception ex)
             {
@@ -189,7 +187,7 @@ namespace LorriRa
 
         bool MoveFiles(List<string> files)
         {
-            var wasMovedAllFiles = false;
+            var wasMovedAllFiles = true;
 
             //Переместить загруженные файлы в папку для обработанных документов
             var folderForMove = Path.Combine(pollingSettings.InputDocumentsFolder, ProcessorHelper.ProcessedDocumentsFolderName);
@@ -221,16 +219,11 @@ namespace LorriRa
                         File.Delete(fullTargetName);
                     }
                     File.Move(file, fullTargetName);
-                    // The result depends only on whether the last file moved; a failure on an
-                    // earlier file is logged but still gives true.
-                    if (file == files.Last())
-                    {
-                        wasMovedAllFiles = true;
-                    }
                 }
                 catch (Exception ex) 
                 {
                     Log.Error(ex, "Failed moving file '" + fileName + "' to '" + fullTargetName + "'");
+                    wasMovedAllFiles = false;
                 }
             }
             return wasMovedAllFiles;
