@@ -128,16 +128,21 @@ namespace BellaVik.Tests
             ProcessorHelper.SetSettings(new PollingSettings() { PosID = PosID, Token = Token, ServerURL = ServerURL, InputDocumentsFolder = input });
             var logFile = Path.Combine(ProcessorHelper.GetInputDocumentsPath(), "Logs", "service.log");
             File.Delete(logFile);
-            var service = Process.Start("mono-service", $"--no-daemon -l:{input}.lock \"{typeof(ProcessorHelper).Assembly.Location}\"");
-
-            // OnStart has run once Start() has created the input folder.
-            for (int i = 0; i < 100 && !Directory.Exists(input); i++)
+            var service = Process.Start(new ProcessStartInfo("mono-service", $"--no-daemon -l:{input}.lock \"{typeof(ProcessorHelper).Assembly.Location}\"") { UseShellExecute = false });
+            try
             {
-                System.Threading.Thread.Sleep(100);
+                // OnStart has run once Start() has created the input folder.
+                for (int i = 0; i < 100 && !Directory.Exists(input); i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.True(Directory.Exists(input));
+                Assert.True(File.Exists(logFile));
             }
-            Assert.True(Directory.Exists(input));
-            Assert.True(File.Exists(logFile));
-            Process.Start("kill", service.Id.ToString()).WaitForExit();
+            finally
+            {
+                Process.Start("kill", service.Id.ToString()).WaitForExit();
+            }
             Assert.True(service.WaitForExit(10000));
         }
     }
