@@ -24,9 +24,14 @@ namespace BellaVik.Tests
 
         readonly string input = Path.Combine(Path.GetTempPath(), "BellaVikTests", Guid.NewGuid().ToString());
 
-        PollingProcessor Start(string token)
+        void SaveSettings(string token)
         {
             ProcessorHelper.SetSettings(new PollingSettings() { PosID = PosID, Token = token, ServerURL = ServerURL, InputDocumentsFolder = input });
+        }
+
+        PollingProcessor Start(string token)
+        {
+            SaveSettings(token);
             var pollingProcessor = new PollingProcessor();
             pollingProcessor.Start();
             return pollingProcessor;
@@ -46,7 +51,7 @@ namespace BellaVik.Tests
         [Fact]
         public void SettingsAreSavedAndEmptyOnesFallBackToDefaults()
         {
-            ProcessorHelper.SetSettings(new PollingSettings() { PosID = PosID, Token = Token, ServerURL = ServerURL, InputDocumentsFolder = input });
+            SaveSettings(Token);
             var settings = ProcessorHelper.GetSettings();
             Assert.Equal(new[] { PosID, Token, ServerURL, input }, new[] { settings.PosID, settings.Token, settings.ServerURL, settings.InputDocumentsFolder });
             Assert.True(Directory.Exists(input));
@@ -125,7 +130,7 @@ namespace BellaVik.Tests
         [Fact]
         public void ServiceStartsUnderMonoServiceAndStops()
         {
-            ProcessorHelper.SetSettings(new PollingSettings() { PosID = PosID, Token = Token, ServerURL = ServerURL, InputDocumentsFolder = input });
+            SaveSettings(Token);
             var logFile = Path.Combine(ProcessorHelper.GetInputDocumentsPath(), "Logs", "service.log");
             File.Delete(logFile);
             var service = Process.Start(new ProcessStartInfo("mono-service", $"--no-daemon -l:{input}.lock \"{typeof(ProcessorHelper).Assembly.Location}\"") { UseShellExecute = false });
