@@ -100,8 +100,18 @@ namespace LorriRa
                 return false;
             }
 
-            dynamic answer = JsonConvert.DeserializeObject(response.Content.ReadAsStringAsync().Result);
-            string res = answer.success;
+            string res;
+            try
+            {
+                dynamic answer = JsonConvert.DeserializeObject(response.Content.ReadAsStringAsync().Result);
+                res = answer.success;
+            }
+            catch(Exception ex)
+            {
+                // An empty, "null" or non-JSON body reports as a rejected connection.
+                Log.Error(ex, "Failed reading json answer");
+                return false;
+            }
             // When "success" is missing or not "true"/"false", TryParse leaves result false, so a
             // parse failure reports as a rejected connection.
             if(!Boolean.TryParse(res, out bool result))

@@ -125,6 +125,12 @@ namespace BellaVik.Tests
             pollingProcessor = Start("wrong-token");
             Assert.False(await pollingProcessor.CanConnectToServer());
             pollingProcessor.Stop();
+
+            // A ServerURL that serves no polling API answers with a page that is not JSON.
+            pollingProcessor = Start(Token);
+            pollingProcessor.pollingSettings.ServerURL += "/missing";
+            Assert.False(await pollingProcessor.CanConnectToServer());
+            pollingProcessor.Stop();
         }
 
         [Fact]
