@@ -66,14 +66,17 @@ namespace LorriRa
         /// </summary>
         public void Stop()
         {
-            // Disposing the timer stops new callbacks, but a callback already running can still be
-            // using the poller and HttpClient released below.
-            timer?.Dispose();
-            timer = null;
-            poller = null;
-            pollingSettings = null;
-            httpClient?.Dispose();
-            httpClient = null;
+            // Taking the sync lock waits for a running sync to end before the poller and HttpClient
+            // are released.
+            lock (locker)
+            {
+                timer?.Dispose();
+                timer = null;
+                poller = null;
+                pollingSettings = null;
+                httpClient?.Dispose();
+                httpClient = null;
+            }
         }
 
         /// <summary>
