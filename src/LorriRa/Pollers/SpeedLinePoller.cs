@@ -123,7 +123,7 @@ namespace LorriRa.Pollers
                     if(sftp.IsConnected) {
                         foreach(var file in files)
                         {
-                            using (var fileStream = new FileStream(file, FileMode.Open))
+                            using (var fileStream = File.OpenRead(file))
                             {
                                 // Set per file though it applies to the whole client; 4 KB chunks.
                                 sftp.BufferSize = 4 * 1024;
