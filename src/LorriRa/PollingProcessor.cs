@@ -34,7 +34,7 @@ namespace LorriRa
         const int timerPeriod = 3600000;
         HttpClient httpClient = null;
         IPoller poller = null;
-        TimerCallback tm;
+        TimerCallback timerCallback;
         Timer timer;
         public PollingSettings pollingSettings = null;
         /// <summary>
@@ -55,10 +55,10 @@ namespace LorriRa
             httpClient = new HttpClient();
             pollingSettings = ProcessorHelper.GetSettings();
             poller = PollerFactory.CreatePoller(typeof(Pollers.SpeedLinePoller), httpClient);
-            tm = new TimerCallback(ProcessOnTimer);
+            timerCallback = new TimerCallback(ProcessOnTimer);
             // The first timer sync runs an hour after Start, not at once; Sync can be called for
             // an immediate run.
-            timer = new Timer(tm, null, timerPeriod, timerPeriod);
+            timer = new Timer(timerCallback, null, timerPeriod, timerPeriod);
         }
 
         /// <summary>
