@@ -120,7 +120,7 @@ namespace LorriRa
             if(!Boolean.TryParse(res, out bool result))
             {
                 Log.Error("Failed parsing json result");
-            };
+            }
             return result;
         }
         
@@ -179,8 +179,7 @@ namespace LorriRa
             {
                 // Only the top level is listed, so the Archive subfolder and its files are not
                 // picked up again.
-                var files = Directory.GetFiles(pollingSettings.InputDocumentsFolder).ToList();
-                return files;
+                return Directory.GetFiles(pollingSettings.InputDocumentsFolder).ToList();
             }
             else
             {
