@@ -162,7 +162,7 @@ namespace LorriRa.Pollers
                 
                     var request = (FtpWebRequest)WebRequest.Create($"{destination}/{fileName}");
                     request.Credentials = new NetworkCredential(username, password);
-                    request.Method = ("STOR");
+                    request.Method = WebRequestMethods.Ftp.UploadFile;
                     request.KeepAlive = false;
                     request.UsePassive = true;
 
